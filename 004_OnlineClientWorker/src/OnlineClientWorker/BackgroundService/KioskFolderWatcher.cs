@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using CymeNex.Common.Api.ApiResponses;
-using CymeNex.Common.Handlers;
 using CymeNex.Common.Helpers;
 
 namespace OnlineClientWorker

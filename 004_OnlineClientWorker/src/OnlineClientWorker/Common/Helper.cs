@@ -1,7 +1,5 @@
-using CymeNex.Common;
 using CymeNex.Common.Api.ApiResponses;
 using CymeNex.Common.Helpers;
-using CymeNex.Common.Model;
 using CymeNex.Common.Model.Exe;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,89 @@
+using Microsoft.Extensions.Hosting;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceProcess;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace OnlineClientWorker
+{
+    /// <summary>
+    /// The worker's process watchdog: once a user has logged on, and while the shell is enabled for that user,
+    /// it kills the running processes that the consolidated lists block and do not allow.
+    /// </summary>
+    public class RunningProcessesWatcher : BackgroundService
+    {
+        private static readonly TimeSpan CheckInterval = TimeSpan.FromSeconds(5);
+        private static volatile bool _userLoggedOn;
+
+        public RunningProcessesWatcher()
+        {
+            SessionHandler.UserLogon -= SessionHandler_UserLogon;
+            SessionHandler.UserLogon += SessionHandler_UserLogon;
+        }
+
+        private static void SessionHandler_UserLogon(object? sender, SessionChangeDescription e)
+        {
+            WorkerLogger.LogInfo("User logon: start checking running processes");
+            _userLoggedOn = true;
+        }
+
+        public static void SessionHandler_UserAutoLogon()
+        {
+            WorkerLogger.LogInfo("User auto logon: start checking running processes");
+            _userLoggedOn = true;
+        }
+
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        {
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                try
+                {
+                    if (_userLoggedOn && SettingsHandler.IsShellEnabledForCurrentUser() == ShellStatus.ShellIsEnabledForCurrentUser)
+                    {
+                        KillBlockedProcesses();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    WorkerLogger.LogException(ex, "Exception occurred while checking running processes");
+                }
+                await Task.Delay(CheckInterval, stoppingToken);
+            }
+        }
+
+        public static void KillBlockedProcesses()
+        {
+            var (allowedApps, blockedApps) = Helper.GetConsolidatedApps();
+            var processesToKill = new Dictionary<string, string>();
+            foreach (var (exeName, exePath) in Helper.GetRunningProcesses())
+            {
+                if (blockedApps.Any(app => IsMatch(app, exeName, exePath)) && !allowedApps.Any(app => IsMatch(app, exeName, exePath)))
+                {
+                    processesToKill[Path.GetFileNameWithoutExtension(exeName)] = exePath;
+                }
+            }
+
+            if (processesToKill.Count > 0)
+            {
+                Helper.KillProcess(processesToKill);
+            }
+        }
+
+        private static bool IsMatch(Win32App app, string exeName, string exePath)
+        {
+            return IsSame(app.ExePath, exePath) || IsSame(app.ExeName, exeName) || IsSame(app.AppName, exeName) ||
+                IsSame(app.ExeNameWithoutExtension, Path.GetFileNameWithoutExtension(exeName)) ||
+                (app.IsSystemApp && !string.IsNullOrWhiteSpace(app.ExeFolder) &&
+                    exePath.StartsWith(app.ExeFolder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase));
+        }
+
+        private static bool IsSame(string value, string other)
+        {
+            return !string.IsNullOrWhiteSpace(value) && !string.IsNullOrWhiteSpace(other) && value.Equals(other, StringComparison.CurrentCultureIgnoreCase);
+        }
+    }
+}
