@@ -1,4 +1,3 @@
-using NorvaVan.Bamboo.Logs;
 using NorvaVan.Dialog.Constants;
 using NorvaVan.Dialog.Helpers;
 using NorvaVan.Dialog.Model;
@@ -10,6 +9,8 @@ using System.Windows;
 
 namespace NorvaVan.Dialog.UI
 {
+    using NorvaVan.Bamboo.Logs;
+
     /// <summary>
     /// Interaction logic for App.xaml
     /// </summary>

@@ -1,0 +1,92 @@
+using Newtonsoft.Json;
+using NorvaVan.Bamboo;
+using NorvaVan.Dialog.Constants;
+using NorvaVan.Dialog.Helpers;
+using NorvaVan.Dialog.Model;
+using NorvaVan.Dialog.Model.Inputs;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+using Bamboo = NorvaVan.Bamboo.Logs.Bamboo;
+
+namespace OnlineClient.Tests
+{
+    public class DialogTests
+    {
+        [Fact]
+        public void DialogInfoFile_IsReadWithItsInputAndTheAnswerWrittenToTheOutputFolder()
+        {
+            string dialogId = Guid.NewGuid().ToString("N");
+            var input = new CustomMessageBoxInput
+            {
+                MessageType = MessageTypeEnum.Warning,
+                Message = new List<MessageDetail> { new MessageDetail { Message = "Restart now?", IsBold = true } },
+                DialogButtons = new List<ButtonDetail> { new ButtonDetail { Name = "Restart", IsDestructive = true } },
+                TopHeader = "Updates"
+            };
+            string infoFile = Path.Combine(GenericHelper.GetCommonApplicationDataDirectory(), dialogId + ".txt");
+            DirectoryHelper.CreateFileAndWriteContent(infoFile, JsonConvert.SerializeObject(new DialogInfo
+            {
+                DialogType = DialogTypeEnum.TestkiosCard,
+                TimeoutInSeconds = 30,
+                InputData = JsonConvert.SerializeObject(input)
+            }));
+
+            DialogInfo info = DirectoryHelper.ReadJson<DialogInfo>(infoFile);
+            DirectoryHelper.DeleteFile(infoFile);
+
+            Assert.False(File.Exists(infoFile));
+            Assert.Equal((DialogTypeEnum.TestkiosCard, (ushort)30), (info.DialogType, info.TimeoutInSeconds));
+            CustomMessageBoxInput read = info.InputData.JsonDeserializeObject<CustomMessageBoxInput>();
+            Assert.Equal(MessageTypeEnum.Warning, read.MessageType);
+            Assert.True(read.Message[0].IsBold);
+            Assert.True(read.DialogButtons[0].IsDestructive);
+
+            string outputFile = Path.Combine(GenericHelper.GetDialogOutputFolder(), dialogId + ".txt");
+            DirectoryHelper.CreateFileAndWriteContent(outputFile, JsonConvert.SerializeObject(new DialogOutput
+            {
+                ClickedButton = GenericConstants.OSUPGRADE_INSTALL_LATER,
+                OutputData = new ResultOutput<bool>(true)
+            }));
+            var output = DirectoryHelper.ReadJson<DialogOutput>(outputFile);
+            Assert.Equal(GenericConstants.OSUPGRADE_INSTALL_LATER, output.ClickedButton);
+            Assert.Contains("\"Result\":true", output.OutputData.ToString().Replace(" ", "").Replace("\n", "").Replace("\r", ""));
+            File.Delete(outputFile);
+        }
+
+        [Fact]
+        public void DynamicInput_IsReadAsTheViewmodelsReadIt_AndAnUnreadableFileGivesNoDialog()
+        {
+            dynamic policy = GenericHelper.JsonDeserializeObject<dynamic>("{\"PinLength\": 6, \"CanDeferUpgrade\": true, \"Title\": \"T\"}");
+            Assert.Equal(6, Convert.ToInt32(policy.PinLength));
+            Assert.True(Convert.ToBoolean(policy.CanDeferUpgrade));
+            Assert.Equal("T", Convert.ToString(policy.Title));
+
+            string broken = Path.GetTempFileName();
+            File.WriteAllText(broken, "{ not json");
+            Assert.Null(DirectoryHelper.ReadJson<DialogInfo>(broken));
+            Assert.Null(DirectoryHelper.ReadJson<DialogInfo>(broken + ".missing"));
+            File.Delete(broken);
+        }
+
+        [Fact]
+        public void Bamboo_WritesItsLinesToTheAppsFileAfterInitialize()
+        {
+            string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Bamboo.Initialize(directory, "Custom Dialog");
+
+            Bamboo.LogInfo("info line");
+            Bamboo.LogError("error line");
+            new InvalidOperationException("boom").LogException();
+            "extension line".LogInfo();
+
+            string log = File.ReadAllText(Path.Combine(directory, "Custom Dialog.log"));
+            Assert.Contains("[INFO] info line", log);
+            Assert.Contains("[ERROR] error line", log);
+            Assert.Contains("[EXCEPTION] System.InvalidOperationException: boom", log);
+            Assert.Contains("[INFO] extension line", log);
+            Directory.Delete(directory, true);
+        }
+    }
+}
