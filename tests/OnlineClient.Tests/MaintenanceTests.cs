@@ -63,7 +63,7 @@ namespace OnlineClient.Tests
         [Fact]
         public void Recovery_IsDueOnlyWhenItsInfoFileWaitsAndTheAgentIsNotRunning()
         {
-            string folder = OnlineClientHelper.GetAgentRecoveryJobInfoFolderPath();
+            string folder = Directory.CreateDirectory(OnlineClientHelper.GetAgentRecoveryJobInfoFolderPath()).FullName;
             File.Delete(Path.Combine(folder, OnlineClientHelper.AgentRecoveryInfoFileName));
             Assert.False(OnlineClientHelper.IsToRunRecoveryofSFAgent());
 

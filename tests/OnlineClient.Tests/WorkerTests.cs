@@ -25,7 +25,7 @@ namespace OnlineClient.Tests
         {
             File.Delete(UserSettingsFile);
             File.Delete(KioskSettingsFile);
-            File.Delete(Path.Combine(OnlineClientHelper.GetProductFolderPath(), "settings", "worker_settings.json"));
+            File.Delete(Path.Combine(Directory.CreateDirectory(OnlineClientHelper.GetSettingsFolderPath()).FullName, "worker_settings.json"));
             TestSupport.ResetWorker();
         }
 

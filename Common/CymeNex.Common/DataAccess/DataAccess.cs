@@ -15,7 +15,7 @@ namespace CymeNex.Common.DataAccess
     /// </summary>
     public static class GlobalPrefDataHelper
     {
-        public const string SettingKey = "global_prefs";
+        internal const string SettingKey = "global_prefs";
 
         public static GlobalPref Get(string key)
         {
@@ -32,7 +32,7 @@ namespace CymeNex.Common.DataAccess.OneAuth
     /// </summary>
     public static class OneAuthAccountInfoHelper
     {
-        public const string SettingKey = "oneauth_accounts";
+        internal const string SettingKey = "oneauth_accounts";
 
         public static OneAuthAccountInfoDB GetAccountData(string sid)
         {
@@ -46,7 +46,7 @@ namespace CymeNex.Common.DataAccess.OneAuth
     /// </summary>
     public static class OneAuthServiceInfoHelper
     {
-        public const string SettingKey = "oneauth_services";
+        internal const string SettingKey = "oneauth_services";
 
         public static List<OneAuthServiceInfoDB> GetServiceList(string sid)
         {

@@ -15,11 +15,11 @@ namespace CymeNex.Common.Helpers
     /// </summary>
     public static partial class OnlineClientHelper
     {
-        public const string AgentUpdateInfoFileName = "UpdateInfo.txt";
-        public const string AgentUninstallInfoFileName = "UninstallInfo.txt";
-        public const string AgentRecoveryInfoFileName = "RecoveryInfo.txt";
-        public const string AgentProcessName = "OnlineClientService";
-        public static readonly string[] MonitoredServiceNames = { "OnlineClientService", "NorvaVan.RemoteSupportService" };
+        internal const string AgentUpdateInfoFileName = "UpdateInfo.txt";
+        internal const string AgentUninstallInfoFileName = "UninstallInfo.txt";
+        internal const string AgentRecoveryInfoFileName = "RecoveryInfo.txt";
+        internal const string AgentProcessName = "OnlineClientService";
+        private static readonly string[] MonitoredServiceNames = { "OnlineClientService", "NorvaVan.RemoteSupportService" };
 
         private static readonly object _infoFileLock = new object();
         private static FileSystemWatcher _agentUpdateWatcher;

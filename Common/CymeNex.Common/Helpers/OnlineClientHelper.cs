@@ -10,8 +10,8 @@ namespace CymeNex.Common.Helpers
     /// </summary>
     public static partial class OnlineClientHelper
     {
-        public const string ProductName = "Ixvator";
-        public const string OnlineClientWorkerExtensionName = "OnlineClientWorkerExt";
+        internal const string ProductName = "Ixvator";
+        internal const string OnlineClientWorkerExtensionName = "OnlineClientWorkerExt";
 
         internal static string GetProductFolderPath()
         {

@@ -4,7 +4,7 @@ namespace CymeNex.Common.Helpers
 {
     public static class SettingsHelper
     {
-        public const string DashboardSettingsKey = "dashboard_settings";
+        internal const string DashboardSettingsKey = "dashboard_settings";
 
         /// <summary>
         /// The dashboard settings that the agent keeps in local storage; null when there are none.

@@ -17,7 +17,7 @@ namespace CymeNex.Common.Logs
     {
         private static readonly object _lock = new object();
 
-        public static string LogFilePath => Path.Combine(OnlineClientHelper.GetLogsFolderPath(), "OnlineClient.log");
+        internal static string LogFilePath => Path.Combine(OnlineClientHelper.GetLogsFolderPath(), "OnlineClient.log");
 
         /// <summary>
         /// True when logs are written in plain text: the flag file plaintext.flag waits in the logs folder.
