@@ -51,7 +51,7 @@ namespace OnlineClient.Tests
             }));
             var output = DirectoryHelper.ReadJson<DialogOutput>(outputFile);
             Assert.Equal(GenericConstants.OSUPGRADE_INSTALL_LATER, output.ClickedButton);
-            Assert.Contains("\"Result\":true", output.OutputData.ToString().Replace(" ", "").Replace("\n", "").Replace("\r", ""));
+            Assert.True((bool)((Newtonsoft.Json.Linq.JObject)output.OutputData)["Result"]);
             File.Delete(outputFile);
         }
 

@@ -148,24 +148,23 @@ namespace OnlineClient.Tests
                 new Win32App { ExeName = "sleep" }, new Win32App { ExeName = "tail" }
             };
             WorkerSettings.Instance.Whitelist.UserAllowedAppsFromJsonConfig = new List<Win32App> { new Win32App { ExeName = "tail" } };
+            // setsid gives each process a session of its own: the watchdog leaves session 0 alone
             using var blocked = Process.Start("setsid", "sleep 60");
             using var allowed = Process.Start("setsid", "tail -f /dev/null");
-            using var unlisted = Process.Start("setsid", "cat");
             Thread.Sleep(300);
-            int blockedPid = FindProcess("sleep", blocked.Id), allowedPid = FindProcess("tail", allowed.Id);
 
             try
             {
                 RunningProcessesWatcher.KillBlockedProcesses();
 
-                Assert.True(TestSupport.WaitUntil(() => !IsRunning(blockedPid), 3000));
-                Assert.True(IsRunning(allowedPid));
+                Assert.True(TestSupport.WaitUntil(() => blocked.HasExited, 3000));
+                Assert.False(allowed.HasExited);
             }
             finally
             {
-                foreach (var p in new[] { blocked, allowed, unlisted })
+                foreach (var p in new[] { blocked, allowed })
                 {
-                    try { Process.GetProcessById(FindProcess(p.ProcessName, p.Id)).Kill(); } catch (Exception) { }
+                    try { p.Kill(); } catch (InvalidOperationException) { }
                 }
             }
         }
@@ -178,37 +177,16 @@ namespace OnlineClient.Tests
             WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig = new List<Win32App> { new Win32App { ExeName = "sleep" } };
             using var blocked = Process.Start("setsid", "sleep 60");
             Thread.Sleep(300);
-            int blockedPid = FindProcess("sleep", blocked.Id);
             try
             {
                 RunningProcessesWatcher.KillBlockedProcesses();
                 Thread.Sleep(300);
-                Assert.True(IsRunning(blockedPid));
+                Assert.False(blocked.HasExited);
             }
             finally
             {
                 File.Delete(marker);
-                Process.GetProcessById(blockedPid).Kill();
-            }
-        }
-
-        // setsid forks when it is a process group leader: the program then runs under another pid
-        private static int FindProcess(string name, int setsidPid)
-        {
-            var match = Process.GetProcessesByName(name).FirstOrDefault(p => p.Id == setsidPid || p.Id > setsidPid);
-            return match?.Id ?? setsidPid;
-        }
-
-        private static bool IsRunning(int pid)
-        {
-            try
-            {
-                using var p = Process.GetProcessById(pid);
-                return !p.HasExited;
-            }
-            catch (ArgumentException)
-            {
-                return false;
+                blocked.Kill();
             }
         }
     }
