@@ -1,6 +1,6 @@
 // Stand-in for System.Management (WMI), used only by the non-Windows build of the worker:
-// it answers queries over Win32_Process from this machine's process list, with Name, ExecutablePath,
-// ProcessId and the method GetOwner.
+// it answers queries over Win32_Process from this machine's process list, with Name, ExecutablePath
+// and the method GetOwner.
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -75,7 +75,6 @@ namespace System.Management
         internal ManagementObject(int processId, string name)
         {
             _processId = processId;
-            _properties["ProcessId"] = processId;
             _properties["Name"] = name;
             _properties["ExecutablePath"] = ReadExecutablePath(processId);
         }

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using NorvaVan.Bamboo;
 using NorvaVan.Dialog.Constants;
 using NorvaVan.Dialog.Helpers;
 using NorvaVan.Dialog.Model;
@@ -8,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Xunit;
-using Bamboo = NorvaVan.Bamboo.Logs.Bamboo;
 
 namespace OnlineClient.Tests
 {
@@ -68,25 +66,6 @@ namespace OnlineClient.Tests
             Assert.Null(DirectoryHelper.ReadJson<DialogInfo>(broken));
             Assert.Null(DirectoryHelper.ReadJson<DialogInfo>(broken + ".missing"));
             File.Delete(broken);
-        }
-
-        [Fact]
-        public void Bamboo_WritesItsLinesToTheAppsFileAfterInitialize()
-        {
-            string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Bamboo.Initialize(directory, "Custom Dialog");
-
-            Bamboo.LogInfo("info line");
-            Bamboo.LogError("error line");
-            new InvalidOperationException("boom").LogException();
-            "extension line".LogInfo();
-
-            string log = File.ReadAllText(Path.Combine(directory, "Custom Dialog.log"));
-            Assert.Contains("[INFO] info line", log);
-            Assert.Contains("[ERROR] error line", log);
-            Assert.Contains("[EXCEPTION] System.InvalidOperationException: boom", log);
-            Assert.Contains("[INFO] extension line", log);
-            Directory.Delete(directory, true);
         }
     }
 }

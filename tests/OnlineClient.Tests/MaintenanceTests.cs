@@ -23,17 +23,31 @@ namespace OnlineClient.Tests
 
         private bool InstallerRan() => TestSupport.WaitUntil(() => File.Exists(_marker) && File.ReadAllText(_marker).Trim() == "/quiet");
 
+        private static long LogLength() => File.Exists(LogsManager.LogFilePath) ? new FileInfo(LogsManager.LogFilePath).Length : 0;
+
+        /// <summary>
+        /// What the shared log gained since it had the given length.
+        /// </summary>
+        private static string LogSince(long length)
+        {
+            using var stream = new FileStream(LogsManager.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            stream.Seek(length, SeekOrigin.Begin);
+            return new StreamReader(stream).ReadToEnd();
+        }
+
         [Fact]
         public void AgentUpdate_RunsTheInstallerLogsItsExitCodeAndRemovesTheInfoFile()
         {
+            long logLength = LogLength();
             OnlineClientHelper.StartFileSystemWatcherForAgentUpdate();
             string folder = OnlineClientHelper.GetAgentUpdateFolderPath();
             DropInfoFile(folder, OnlineClientHelper.AgentUpdateInfoFileName);
 
             Assert.True(InstallerRan());
             Assert.True(TestSupport.WaitUntil(() => !File.Exists(Path.Combine(folder, OnlineClientHelper.AgentUpdateInfoFileName))));
-            Assert.Contains($"Running /bin/sh {_marker}.sh /quiet", File.ReadAllText(LogsManager.LogFilePath));
-            Assert.Contains("sh exited with code 3", File.ReadAllText(LogsManager.LogFilePath));
+            string log = LogSince(logLength);
+            Assert.Contains($"Running /bin/sh {_marker}.sh /quiet", log);
+            Assert.Contains("sh exited with code 3", log);
         }
 
         [Fact]
@@ -76,8 +90,9 @@ namespace OnlineClient.Tests
         }
 
         [Fact]
-        public void InfoFileThatCannotBeRead_IsLoggedAndRemoved()
+        public void InstallerThatCannotStart_IsLoggedAndItsInfoFileRemoved()
         {
+            long logLength = LogLength();
             string folder = OnlineClientHelper.GetAgentRecoveryJobInfoFolderPath();
             Directory.CreateDirectory(folder);
             string infoFile = Path.Combine(folder, "broken.txt");
@@ -86,7 +101,7 @@ namespace OnlineClient.Tests
             OnlineClientHelper.ExtractOnlineClientAgentUpdateInfoContent(infoFile);
 
             Assert.False(File.Exists(infoFile));
-            Assert.Contains("/no/such/installer", File.ReadAllText(LogsManager.LogFilePath));
+            Assert.Contains("Exception: System.ComponentModel.Win32Exception (2): An error occurred trying to start process '/no/such/installer'", LogSince(logLength));
         }
     }
 }

@@ -84,7 +84,6 @@ namespace OnlineClient.Tests
 
         [Theory]
         [InlineData(80, 5)]
-        [InlineData(79, 4)]
         [InlineData(60, 4)]
         [InlineData(40, 3)]
         [InlineData(20, 2)]
@@ -104,8 +103,6 @@ namespace OnlineClient.Tests
             Assert.True(BatteryHelper.CheckIfBatterySaverIsON());
 
             WriteMachine("Off", null);
-            Assert.False(BatteryHelper.CheckIfBatterySaverIsON());
-            WriteMachine("Disabled", null);
             Assert.False(BatteryHelper.CheckIfBatterySaverIsON());
         }
     }

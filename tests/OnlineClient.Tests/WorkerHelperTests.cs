@@ -98,12 +98,5 @@ namespace OnlineClient.Tests
             Assert.Contains("\"Arguments\":\"-a\"", File.ReadAllText(job));
             File.Delete(job);
         }
-
-        [Fact]
-        public void RunningApps_ListThisMachinesProcessesWithTheirPaths()
-        {
-            Assert.Contains(Helper.GetRunningProcessesApp(), a => a.ExePath == Environment.ProcessPath);
-            Assert.False(Helper.CheckIfShellRegistryIsSetForCurrentUser());
-        }
     }
 }

@@ -1,6 +1,7 @@
 using CymeNex.Common.Api.ApiResponses;
 using CymeNex.Common.Encryption;
 using CymeNex.Common.Helpers;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using OnlineClientWorker;
@@ -9,6 +10,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -32,22 +35,6 @@ namespace OnlineClient.Tests
         private static void WriteUserSettings(object settings)
         {
             File.WriteAllText(UserSettingsFile, JsonConvert.SerializeObject(settings));
-        }
-
-        [Fact]
-        public async Task Start_SetsDefaultListsAndRestoresSavedUserLists()
-        {
-            TestSupport.SetDashboardShell(true);
-            var saved = new WorkerSettingsSaver { MaintainHistoryDays = 9 };
-            saved.Blacklist.UserBlockedAppsFromJsonConfig = new List<Win32App> { new Win32App { ExeName = "saved.exe" } };
-            LocalSettingsHelper.AddUpdateSetting("worker_settings", saved, false);
-
-            await TestSupport.StartAsync(new JsonConfigFolderWatcher(NullLogger<JsonConfigFolderWatcher>.Instance));
-
-            Assert.Contains(WorkerSettings.Instance.Whitelist.IxvatorApps, a => a.ExeName == "OnlineClientWorker.exe");
-            Assert.Contains(WorkerSettings.Instance.Blacklist.SystemApps, a => a.ExeNameWithoutExtension == "Taskmgr");
-            Assert.Equal("saved.exe", WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig.Single().ExeName);
-            Assert.Equal(9, WorkerSettings.Instance.MaintainHistoryDays);
         }
 
         [Fact]
@@ -116,7 +103,7 @@ namespace OnlineClient.Tests
         }
 
         [Fact]
-        public async Task KioskSettings_BecomeTheDashboardWhitelist()
+        public async Task KioskSettings_WaitingAtTheStart_BecomeTheDashboardWhitelist()
         {
             TestSupport.SetDashboardShell(true);
             Environment.SetEnvironmentVariable("PROGRAMFILES", "/opt/pf");
@@ -130,9 +117,10 @@ namespace OnlineClient.Tests
             };
             File.WriteAllText(KioskSettingsFile, SymmetricKeyEncryptionHelper.EncryptString(JsonConvert.SerializeObject(shellSettings)));
 
-            await TestSupport.StartAsync(new KioskFolderWatcher(NullLogger<KioskFolderWatcher>.Instance));
-
+            IHost host = await StartWorkerAsync();
             Assert.True(TestSupport.WaitUntil(() => WorkerSettings.Instance.Whitelist.UserAllowedAppsFromDashboard?.Count == 2));
+            await StopAsync(host);
+
             var apps = WorkerSettings.Instance.Whitelist.UserAllowedAppsFromDashboard;
             Assert.Equal("/opt/pf/browser/chrome.exe", apps[0].ExePath);
             Assert.Equal("chrome.exe", apps[0].ExeName);
@@ -140,54 +128,110 @@ namespace OnlineClient.Tests
             Assert.False(File.Exists(Path.Combine(ConfigFolder, "kiosk_settings.ptf")));
         }
 
-        [Fact]
-        public void Watchdog_KillsOnlyProcessesThatAreBlockedAndNotAllowed()
+        /// <summary>
+        /// Saved lists that block copies of sleep named ocwblocked and ocwallowed, and allow ocwallowed.
+        /// </summary>
+        private static void SaveUserLists()
         {
-            WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig = new List<Win32App>
-            {
-                new Win32App { ExeName = "sleep" }, new Win32App { ExeName = "tail" }
-            };
-            WorkerSettings.Instance.Whitelist.UserAllowedAppsFromJsonConfig = new List<Win32App> { new Win32App { ExeName = "tail" } };
-            // setsid gives each process a session of its own: the watchdog leaves session 0 alone
-            using var blocked = Process.Start("setsid", "sleep 60");
-            using var allowed = Process.Start("setsid", "tail -f /dev/null");
-            Thread.Sleep(300);
+            var saved = new WorkerSettingsSaver { MaintainHistoryDays = 9 };
+            saved.Blacklist.UserBlockedAppsFromJsonConfig = new List<Win32App> { new Win32App { ExeName = "ocwblocked" }, new Win32App { ExeName = "ocwallowed" } };
+            saved.Whitelist.UserAllowedAppsFromJsonConfig = new List<Win32App> { new Win32App { ExeName = "ocwallowed" } };
+            LocalSettingsHelper.AddUpdateSetting("worker_settings", saved, false);
+        }
 
-            try
-            {
-                RunningProcessesWatcher.KillBlockedProcesses();
+        /// <summary>
+        /// A copy of sleep under a name of the test's own, in a session of its own: the watchdog leaves session 0 alone.
+        /// </summary>
+        private static Process StartCopyOfSleep(string name)
+        {
+            string file = Path.Combine(Path.GetTempPath(), name);
+            File.Copy("/bin/sleep", file, true);
+            return Process.Start("setsid", file + " 60");
+        }
 
-                Assert.True(TestSupport.WaitUntil(() => blocked.HasExited, 3000));
-                Assert.False(allowed.HasExited);
-            }
-            finally
+        private static async Task<IHost> StartWorkerAsync()
+        {
+            IHost host = Program.CreateHostBuilder(new string[0]).Build();
+            await host.StartAsync();
+            return host;
+        }
+
+        private static async Task StopAsync(IHost host, params Process[] processes)
+        {
+            await host.StopAsync();
+            host.Dispose();
+            foreach (var p in processes.Where(p => p != null))
             {
-                foreach (var p in new[] { blocked, allowed })
-                {
-                    try { p.Kill(); } catch (InvalidOperationException) { }
-                }
+                try { p.Kill(); } catch (InvalidOperationException) { }
+                p.Dispose();
             }
         }
 
         [Fact]
-        public void Watchdog_KillsNothingWhileAnUpgradeMarkerWaits()
+        public async Task Start_RestoresTheSavedLists_KillsWhatTheyBlockAndNotAllow_UntilTheUserLogsOff()
         {
-            string marker = Path.Combine(OnlineClientHelper.GetKioskWatchdogFolder(), "ServiceUpgradeStart.txt");
-            File.WriteAllText(marker, "");
-            WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig = new List<Win32App> { new Win32App { ExeName = "sleep" } };
-            using var blocked = Process.Start("setsid", "sleep 60");
+            TestSupport.SetDashboardShell(true);
+            SaveUserLists();
+            // An allowed system folder, as the default whitelist names them, cancels no block
+            WorkerSettings.Instance.Whitelist.SystemApps.Add(new Win32App { ExeFolder = Path.GetTempPath(), IsSystemApp = true });
+            var blocked = StartCopyOfSleep("ocwblocked");
+            var allowed = StartCopyOfSleep("ocwallowed");
             Thread.Sleep(300);
+
+            IHost host = await StartWorkerAsync();
+            Process blockedAfterLogoff = null;
             try
             {
-                RunningProcessesWatcher.KillBlockedProcesses();
-                Thread.Sleep(300);
+                Assert.True(TestSupport.WaitUntil(() => blocked.HasExited, 3000));
+                Assert.False(allowed.HasExited);
+                Assert.Contains(WorkerSettings.Instance.Whitelist.IxvatorApps, a => a.ExeName == "OnlineClientWorker.exe");
+                Assert.Contains(WorkerSettings.Instance.Blacklist.SystemApps, a => a.ExeNameWithoutExtension == "Taskmgr");
+                Assert.Equal(9, WorkerSettings.Instance.MaintainHistoryDays);
+                Assert.Equal(2, Helper.LoadSettings().Blacklist.UserBlockedAppsFromJsonConfig.Count);
+
+                var logoff = (EventHandler<SessionChangeDescription>)typeof(SessionHandler).GetField("UserLogoff", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                logoff(null, default);
+                Assert.Equal(Environment.UserDomainName + "\\" + Environment.UserName, Assert.Single(WorkerSettings.Instance.LoggedOffUsersList));
+                Assert.Null(WorkerSettings.Instance.LoggedOnUser);
+                blockedAfterLogoff = StartCopyOfSleep("ocwblocked");
+                Thread.Sleep(6000);
+                Assert.False(blockedAfterLogoff.HasExited);
+            }
+            finally
+            {
+                await StopAsync(host, blocked, allowed, blockedAfterLogoff);
+            }
+        }
+
+        [Fact]
+        public async Task Watchdog_KillsNothingWhileAnUpgradeMarkerWaits()
+        {
+            TestSupport.SetDashboardShell(true);
+            SaveUserLists();
+            string marker = Path.Combine(OnlineClientHelper.GetKioskWatchdogFolder(), "ServiceUpgradeStart.txt");
+            File.WriteAllText(marker, "");
+            var blocked = StartCopyOfSleep("ocwblocked");
+            Thread.Sleep(300);
+
+            IHost host = await StartWorkerAsync();
+            try
+            {
+                Thread.Sleep(1000);
                 Assert.False(blocked.HasExited);
             }
             finally
             {
                 File.Delete(marker);
-                blocked.Kill();
+                await StopAsync(host, blocked);
             }
+        }
+
+        [Fact]
+        public async Task WorkerExtension_AnswersEachOfConcurrentCallers()
+        {
+            var answers = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(() => Helper.GetUserRelatedEnvironmentVariables().tempFolder)));
+
+            Assert.All(answers, temp => Assert.Equal(Path.GetTempPath().TrimEnd('/'), temp));
         }
     }
 }

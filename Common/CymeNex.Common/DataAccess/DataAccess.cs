@@ -6,7 +6,6 @@ namespace CymeNex.Common.DataAccess
 {
     public class GlobalPref
     {
-        public string Key { get; set; }
         public string Value { get; set; }
     }
 
@@ -20,7 +19,7 @@ namespace CymeNex.Common.DataAccess
         public static GlobalPref Get(string key)
         {
             var prefs = LocalSettingsHelper.GetSetting<Dictionary<string, string>>(SettingKey, true).Item2;
-            return prefs != null && prefs.TryGetValue(key, out string value) ? new GlobalPref { Key = key, Value = value } : null;
+            return prefs != null && prefs.TryGetValue(key, out string value) ? new GlobalPref { Value = value } : null;
         }
     }
 }

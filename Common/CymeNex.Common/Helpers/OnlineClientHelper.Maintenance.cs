@@ -19,7 +19,7 @@ namespace CymeNex.Common.Helpers
         internal const string AgentUninstallInfoFileName = "UninstallInfo.txt";
         internal const string AgentRecoveryInfoFileName = "RecoveryInfo.txt";
         internal const string AgentProcessName = "OnlineClientService";
-        private static readonly string[] MonitoredServiceNames = { "OnlineClientService", "NorvaVan.RemoteSupportService" };
+        private static readonly string[] MonitoredServiceNames = { "OnlineClientService", "NorvaVan.RemoteDesktopRegistryService" };
 
         private static readonly object _infoFileLock = new object();
         private static FileSystemWatcher _agentUpdateWatcher;
@@ -142,7 +142,7 @@ namespace CymeNex.Common.Helpers
         /// <summary>
         /// Starts the agent service and the remote-support service when they are installed and stopped.
         /// </summary>
-        public static void StartTimerToMonitorAgentAndRemoteSupportService(int intervalInSeconds = 60)
+        public static void StartTimerToMonitorAgentAndRemoteSupportService()
         {
             _servicesMonitorTimer?.Dispose();
             _servicesMonitorTimer = new Timer(_ =>
@@ -163,7 +163,7 @@ namespace CymeNex.Common.Helpers
                         LogsManager.Log($"Unable to check the service {serviceName}: {ex.Message}");
                     }
                 }
-            }, null, TimeSpan.FromSeconds(intervalInSeconds), TimeSpan.FromSeconds(intervalInSeconds));
+            }, null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
         }
     }
 }

@@ -8,7 +8,6 @@ namespace CymeNex.Common.Model.OneAuth
 
     public class OneAuthServiceInfoDB
     {
-        public string ServiceID { get; set; }
         public string ServiceName { get; set; }
         /// <summary>
         /// The service's TOTP secret, Base32.

@@ -27,6 +27,5 @@ namespace CymeNex.Common.Model.General
     /// </summary>
     public class ServiceInfo
     {
-        public string Version { get; set; }
     }
 }

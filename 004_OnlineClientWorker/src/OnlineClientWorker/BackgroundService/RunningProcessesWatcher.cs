@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace OnlineClientWorker
 {
     /// <summary>
-    /// The worker's process watchdog: once a user has logged on, and while the shell is enabled for that user,
+    /// The worker's process watchdog: from a user's logon to their logoff, while the shell is enabled for that user,
     /// it kills the running processes that the consolidated lists block and do not allow.
     /// </summary>
     public class RunningProcessesWatcher : BackgroundService
@@ -22,12 +22,26 @@ namespace OnlineClientWorker
         {
             SessionHandler.UserLogon -= SessionHandler_UserLogon;
             SessionHandler.UserLogon += SessionHandler_UserLogon;
+            SessionHandler.UserLogoff -= SessionHandler_UserLogoff;
+            SessionHandler.UserLogoff += SessionHandler_UserLogoff;
         }
 
         private static void SessionHandler_UserLogon(object? sender, SessionChangeDescription e)
         {
             WorkerLogger.LogInfo("User logon: start checking running processes");
             _userLoggedOn = true;
+        }
+
+        private static void SessionHandler_UserLogoff(object? sender, SessionChangeDescription e)
+        {
+            WorkerLogger.LogInfo("User logoff: stop checking running processes");
+            _userLoggedOn = false;
+            string user = WorkerSettings.Instance.LoggedOnUserWithDomain;
+            if (!string.IsNullOrWhiteSpace(user) && !WorkerSettings.Instance.LoggedOffUsersList.Contains(user))
+            {
+                WorkerSettings.Instance.LoggedOffUsersList.Add(user);
+            }
+            WorkerSettings.Instance.LoggedOnUser = null;
         }
 
         public static void SessionHandler_UserAutoLogon()
@@ -55,7 +69,7 @@ namespace OnlineClientWorker
             }
         }
 
-        public static void KillBlockedProcesses()
+        private static void KillBlockedProcesses()
         {
             var (allowedApps, blockedApps) = Helper.GetConsolidatedApps();
             var processesToKill = new Dictionary<string, string>();
@@ -76,9 +90,7 @@ namespace OnlineClientWorker
         private static bool IsMatch(Win32App app, string exeName, string exePath)
         {
             return IsSame(app.ExePath, exePath) || IsSame(app.ExeName, exeName) || IsSame(app.AppName, exeName) ||
-                IsSame(app.ExeNameWithoutExtension, Path.GetFileNameWithoutExtension(exeName)) ||
-                (app.IsSystemApp && !string.IsNullOrWhiteSpace(app.ExeFolder) &&
-                    exePath.StartsWith(app.ExeFolder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase));
+                IsSame(app.ExeNameWithoutExtension, Path.GetFileNameWithoutExtension(exeName));
         }
 
         private static bool IsSame(string value, string other)

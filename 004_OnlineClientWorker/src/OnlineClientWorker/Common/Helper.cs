@@ -7,12 +7,16 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace OnlineClientWorker
 {
     public static class Helper
     {
+        //Held by each caller of OnlineClientWorkerExt from its start until its answer file is read and deleted
+        internal static readonly object WorkerExtensionLock = new object();
+
         public static string GetConfigFolderPath()
         {
             string configFolder = string.Empty;
@@ -666,6 +670,7 @@ namespace OnlineClientWorker
         public static string GetCurrentUserEx(int maxTimeoutInMins = 1)
         {
             string result = string.Empty;
+            Monitor.Enter(WorkerExtensionLock);
             try
             {
                 string configDir = GetConfigFolderPath();
@@ -715,6 +720,10 @@ namespace OnlineClientWorker
             {
                 WorkerLogger.LogException(e);
             }
+            finally
+            {
+                Monitor.Exit(WorkerExtensionLock);
+            }
             return result;
         }
 
@@ -728,6 +737,7 @@ namespace OnlineClientWorker
             string appDataFolder = string.Empty;
             string localAppDataFolder = string.Empty;
             string tempFolder = string.Empty;
+            Monitor.Enter(WorkerExtensionLock);
             try
             {
                 string configFolder = GetConfigFolderPath();
@@ -782,6 +792,10 @@ namespace OnlineClientWorker
             catch (Exception e)
             {
                 WorkerLogger.LogException(e);
+            }
+            finally
+            {
+                Monitor.Exit(WorkerExtensionLock);
             }
             return (appDataFolder, localAppDataFolder, tempFolder);
         }

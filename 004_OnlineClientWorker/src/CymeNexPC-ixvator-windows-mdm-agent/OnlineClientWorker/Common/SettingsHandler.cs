@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace OnlineClientWorker
@@ -33,6 +34,7 @@ namespace OnlineClientWorker
 
         public static ShellSettings GetShellSettings()
         {
+            Monitor.Enter(Helper.WorkerExtensionLock);
             try
             {
                 string shellSettingsPath = Helper.GetConfigFolderPath();
@@ -83,6 +85,10 @@ namespace OnlineClientWorker
             {
                 // Cannot do anything
                 WorkerLogger.LogException(ex, "");
+            }
+            finally
+            {
+                Monitor.Exit(Helper.WorkerExtensionLock);
             }
 
             WorkerLogger.LogError("Error - failed to receive shell settings");
