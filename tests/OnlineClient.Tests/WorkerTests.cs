@@ -43,14 +43,22 @@ namespace OnlineClient.Tests
             TestSupport.SetDashboardShell(true);
             await TestSupport.StartAsync(new JsonConfigFolderWatcher(NullLogger<JsonConfigFolderWatcher>.Instance));
 
-            WriteUserSettings(new
+            // The file's Created and Changed events wait on the settings store, then run at once: an app with no path is still added once
+            object settingsStoreLock = typeof(LocalSettingsHelper).GetField("_lock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lock (settingsStoreLock)
             {
-                MaintainHistory = true,
-                MaintainHistoryDays = 5,
-                Whitelist = new { UserAllowedAppsFromJsonConfig = new[] { new { ExeName = "allowed.exe", ExePath = "/opt/allowed.exe" } } },
-                Blacklist = new { UserBlockedAppsFromJsonConfig = new[] { new { ExeName = "blocked.exe", ExePath = "/opt/blocked.exe" } } }
-            });
+                WriteUserSettings(new
+                {
+                    MaintainHistory = true,
+                    MaintainHistoryDays = 5,
+                    Whitelist = new { UserAllowedAppsFromJsonConfig = new[] { new { ExeName = "allowed.exe", ExePath = "/opt/allowed.exe" } } },
+                    Blacklist = new { UserBlockedAppsFromJsonConfig = new object[] { new { ExeName = "blocked.exe", ExePath = "/opt/blocked.exe" }, new { ExeName = "named.exe" } } }
+                });
+                Thread.Sleep(1500);
+            }
             Assert.True(TestSupport.WaitUntil(() => !File.Exists(UserSettingsFile)));
+            Thread.Sleep(500);
+            Assert.Single(WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig, a => a.ExeName == "named.exe");
             Assert.Contains(WorkerSettings.Instance.Whitelist.UserAllowedAppsFromJsonConfig, a => a.ExePath == "/opt/allowed.exe");
             Assert.Contains(WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig, a => a.ExePath == "/opt/blocked.exe");
             Assert.True(WorkerSettings.Instance.MaintainHistory);

@@ -110,7 +110,7 @@ namespace OnlineClientMaintenanceService
                         OnlineClientHelper.ExtractOnlineClientAgentUpdateInfoContent(System.IO.Path.Combine(
                             agentRecoveryJobInfoFolderPath, agentRecoveryInfoFile));
                     }
-                });
+                }).ContinueWith(task => LogsManager.Log(task.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {

@@ -89,7 +89,7 @@ namespace OneAuthClient.Helper
                 }
             }
 
-            return string.Empty;
+            return UserSID;
         }
 
         public static bool ProcessServiceRequest(string RequestID, string ServiceID)
@@ -99,7 +99,7 @@ namespace OneAuthClient.Helper
                 LogsManager.Log("Processing TOTP request for " + ServiceID + " with " + RequestID, LogType.INFO);
 
 
-                SendTOTPDataToService(RequestID, ServiceID);
+                return SendTOTPDataToService(RequestID, ServiceID);
 
             }
             catch (Exception err)
@@ -143,6 +143,7 @@ namespace OneAuthClient.Helper
 
                     // Send the message
                     SendMessage(uiHandle, WM_COPYDATA, IntPtr.Zero, ref cds);
+                    Marshal.FreeHGlobal(cds.lpData);
 
                     LogsManager.Log($"Sent Message to UI instance. : {cds.cbData}", LogType.INFO);
 

@@ -55,7 +55,7 @@ namespace OneAuthClient.Page
                 }
                 else
                 {
-                    SetUI(FindResource("NotConfigured").ToString(), true);
+                    this.Dispatcher.Invoke(() => SetUI(FindResource("NotConfigured").ToString(), true));
                 }
             }
             catch (Exception err)

@@ -112,6 +112,7 @@ namespace OneAuthClient.Page
                     }
 
                     this.ServiceOTPPannel.Children.Clear();
+                    OTPServers.Clear();
 
                     if (!OneAuthHelper.one_authData.OneAuthAllowed)
                     {

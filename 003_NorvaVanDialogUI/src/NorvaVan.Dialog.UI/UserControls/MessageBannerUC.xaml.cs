@@ -76,6 +76,10 @@ namespace NorvaVan.Dialog.UI.UserControls
                 moreinfohyperlink.NavigateUri = new Uri(URL);
                 HyperlinkText = URL;
             }
+            else
+            {
+                urlVisibility.Visibility = Visibility.Collapsed;
+            }
 
             MessageTextBox.Foreground = Brushes.Black;
 
@@ -88,6 +92,10 @@ namespace NorvaVan.Dialog.UI.UserControls
             if (!ShouldShowCloseButton)
             {
                 CloseButton.Visibility = Visibility.Hidden;
+            }
+            else
+            {
+                CloseButton.Visibility = Visibility.Visible;
             }
 
             InfoImage.Visibility = Visibility.Visible;

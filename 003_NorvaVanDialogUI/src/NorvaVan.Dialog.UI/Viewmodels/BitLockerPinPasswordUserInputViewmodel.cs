@@ -70,7 +70,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
         {
             CancelBtn = new RelayCommand(CancelBtn_Click, null);
             SubmitBtn = new RelayCommand(SubmitBtn_Click, CanSubmitBtn);
-            FetchInputPolicy();
+            IsPolicyFetched = FetchInputPolicy();
             PinPolicyText = this.PinCondition_1 + " " + this.PinLength.ToString() + " " + this.PinCondition_2;
         }
 
@@ -205,7 +205,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
         {
             try
             {
-                if (App.DialogTypeDetails != null)
+                if (App.DialogTypeDetails != null && IsPolicyFetched)
                 {
                     dynamic policyObj = GenericHelper.JsonDeserializeObject<dynamic>(App.DialogTypeDetails.InputData);
                     this.PinLength = Convert.ToInt32(policyObj.PinLength);

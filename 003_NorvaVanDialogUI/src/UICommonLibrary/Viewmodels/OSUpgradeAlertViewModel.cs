@@ -17,6 +17,8 @@ namespace NorvaVan.Dialog.UI.Viewmodels
 
         //autoclosetimer
         private Timer _autoCloseTimer;
+        // Set by the first of the buttons and the timer: only it writes the output
+        private int _outputWritten;
 
         public string CloseButton { get; set; }
         public string InstallLaterButton { get; set; }
@@ -106,6 +108,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
             try
             {
                 DestroyTimer();
+                if (System.Threading.Interlocked.Exchange(ref _outputWritten, 1) == 1) return;
                 "Execute ok command".LogInfo();
 
                 var outputData = new ResultOutput<bool>(false);
@@ -128,6 +131,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
             try
             {
                 DestroyTimer();
+                if (System.Threading.Interlocked.Exchange(ref _outputWritten, 1) == 1) return;
                 "Execute InstallLater command".LogInfo();
 
                 var outputData = new ResultOutput<bool>(true);
@@ -175,6 +179,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
         {
             try
             {
+                if (System.Threading.Interlocked.Exchange(ref _outputWritten, 1) == 1) return;
                 "Execute ok command when autoclose hits ".LogInfo();
 
                 var outputData = new ResultOutput<bool>(false);

@@ -20,6 +20,8 @@ namespace OnlineClientWorker
         private string _jsonFilePath = string.Empty;
 
         private static FileSystemWatcher _jsonConfigWatcher;
+        // The Created and Changed events of one file are handled one after the other: both change the same lists
+        private static readonly SemaphoreSlim _userSettingsLock = new SemaphoreSlim(1, 1);
 
         public JsonConfigFolderWatcher(ILogger<JsonConfigFolderWatcher> logger)
         {
@@ -103,6 +105,7 @@ namespace OnlineClientWorker
         private async Task WatchUserSettingsFile(string filename, string filePath)
         {
             await Task.Yield();
+            await _userSettingsLock.WaitAsync();
             try
             {
                 var shellStatus = SettingsHandler.IsShellEnabledForCurrentUser();
@@ -146,7 +149,7 @@ namespace OnlineClientWorker
 
                                             if (!string.IsNullOrWhiteSpace(oldUserApp.ExePath) && !string.IsNullOrWhiteSpace(newUserApp.ExePath))
                                             {//If both strings are non Null and nonEmpty then comapre
-                                                if(oldUserApp.ExePath.Equals(newUserApp.ExePath.Trim(), StringComparison.CurrentCultureIgnoreCase))
+                                                if(oldUserApp.ExePath.Trim().Equals(newUserApp.ExePath.Trim(), StringComparison.CurrentCultureIgnoreCase))
                                                 {//If found match , then just break
                                                     appIndex = i;
                                                     break;
@@ -220,7 +223,7 @@ namespace OnlineClientWorker
 
                                             if (!string.IsNullOrWhiteSpace(oldUserApp.ExePath) && !string.IsNullOrWhiteSpace(newUserApp.ExePath))
                                             {//If both strings are non Null and nonEmpty then comapre
-                                                if (oldUserApp.ExePath.Equals(newUserApp.ExePath.Trim(), StringComparison.CurrentCultureIgnoreCase))
+                                                if (oldUserApp.ExePath.Trim().Equals(newUserApp.ExePath.Trim(), StringComparison.CurrentCultureIgnoreCase))
                                                 {//If found match , then just break
                                                     appIndex = i;
                                                     break;
@@ -292,6 +295,10 @@ namespace OnlineClientWorker
             catch (Exception ex)
             {
                 WorkerLogger.LogException(ex, "Exception occurred in WatchUserSettingsFile");
+            }
+            finally
+            {
+                _userSettingsLock.Release();
             }
         }
 

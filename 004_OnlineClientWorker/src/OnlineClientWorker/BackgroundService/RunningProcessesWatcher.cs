@@ -95,7 +95,7 @@ namespace OnlineClientWorker
 
         private static bool IsSame(string value, string other)
         {
-            return !string.IsNullOrWhiteSpace(value) && !string.IsNullOrWhiteSpace(other) && value.Equals(other, StringComparison.CurrentCultureIgnoreCase);
+            return !string.IsNullOrWhiteSpace(value) && !string.IsNullOrWhiteSpace(other) && value.Equals(other, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

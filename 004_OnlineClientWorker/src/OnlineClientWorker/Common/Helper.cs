@@ -968,6 +968,7 @@ namespace OnlineClientWorker
         public static bool CheckIfShellRegistryIsSetForCurrentUser()
         {
             bool result = false;
+            Monitor.Enter(WorkerExtensionLock);
             try
             {
                 string configDir = GetConfigFolderPath();
@@ -1002,6 +1003,10 @@ namespace OnlineClientWorker
             catch (Exception e)
             {
                 WorkerLogger.LogException(e);
+            }
+            finally
+            {
+                Monitor.Exit(WorkerExtensionLock);
             }
             return result;
         }
