@@ -36,7 +36,7 @@ namespace OnlineClientWorker
             if (Directory.Exists(_folderPath))
             {
                 WorkerLogger.LogInfo("Watch Folder");
-                _jsonFilePath = Path.Combine(_folderPath, "usersettings.json");
+                _jsonFilePath = Path.Combine(_folderPath, Constants.WatchdogConfigFile);
                 WatchJsonFolder();
             }
             else
@@ -51,16 +51,16 @@ namespace OnlineClientWorker
         {
             try
             {
-                WorkerLogger.LogInfo($"Initialize File Watcher for {"usersettings.json"}");
+                WorkerLogger.LogInfo($"Initialize File Watcher for {Constants.WatchdogConfigFile}");
                 _jsonConfigWatcher = new FileSystemWatcher();
                 _jsonConfigWatcher.Path = _folderPath;
-                _jsonConfigWatcher.Filter = "usersettings.json";
+                _jsonConfigWatcher.Filter = Constants.WatchdogConfigFile;
                 _jsonConfigWatcher.Created += FileSystemWatcher_Created;
                 _jsonConfigWatcher.Changed += FileSystemWatcher_Changed;
                 _jsonConfigWatcher.EnableRaisingEvents = true;
 
                 WorkerLogger.LogInfo("First time fetch User settings");
-                WatchUserSettingsFile("usersettings.json", _jsonFilePath); //First load
+                WatchUserSettingsFile(Constants.WatchdogConfigFile, _jsonFilePath); //First load
             }
             catch (Exception ex)
             {
@@ -80,7 +80,7 @@ namespace OnlineClientWorker
             DateTime currentRead = File.GetLastWriteTime(e.FullPath);
             if (currentRead != lastCreatedRead)
             {//We are checking it becuaze some tie we am getting the event twice due to having write, close event.
-                WorkerLogger.LogInfo($"FileSystemWatcher: {"usersettings.json"} is created");
+                WorkerLogger.LogInfo($"FileSystemWatcher: {Constants.WatchdogConfigFile} is created");
                 lastCreatedRead = currentRead;
                 await WatchUserSettingsFile(e.Name, e.FullPath);
             }
@@ -96,7 +96,7 @@ namespace OnlineClientWorker
             DateTime currentRead = File.GetLastWriteTime(e.FullPath);
             if (currentRead != lastChangedRead)
             {//We are checking it becuaze some tie we am getting the event twice due to having write, close event.
-                WorkerLogger.LogInfo($"FileSystemWatcher: {"usersettings.json"} is changed");
+                WorkerLogger.LogInfo($"FileSystemWatcher: {Constants.WatchdogConfigFile} is changed");
                 lastChangedRead = currentRead;
                 await WatchUserSettingsFile(e.Name, e.FullPath);
             }
@@ -255,11 +255,11 @@ namespace OnlineClientWorker
 
                                     //Now add the temp App objetcs to the original Worker settings collection
                                     WorkerLogger.LogInfo($"Now add all new apps from temp collection to original blocked collection");
-                                    foreach (var allowedApp in blacklistTempApps)
+                                    foreach (var blockedApp in blacklistTempApps)
                                     {
-                                        allowedApp.IsUserAppFromJson = true;
-                                        WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig.Add(allowedApp);
-                                        WorkerLogger.LogInfo($"Bloacked App: AppName = '{allowedApp.AppName}', ExeName = '{allowedApp.ExeName}', ExeNameWithoutExtension = '{allowedApp.ExeNameWithoutExtension}', ExePath = '{allowedApp.ExePath}', ExeFolder = '{allowedApp.ExeFolder}', AppTitle = '{allowedApp.AppTitle}', PublisherName = '{allowedApp.PublisherName}'");
+                                        blockedApp.IsUserAppFromJson = true;
+                                        WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfig.Add(blockedApp);
+                                        WorkerLogger.LogInfo($"Bloacked App: AppName = '{blockedApp.AppName}', ExeName = '{blockedApp.ExeName}', ExeNameWithoutExtension = '{blockedApp.ExeNameWithoutExtension}', ExePath = '{blockedApp.ExePath}', ExeFolder = '{blockedApp.ExeFolder}', AppTitle = '{blockedApp.AppTitle}', PublisherName = '{blockedApp.PublisherName}'");
                                     }
 
                                     WorkerSettings.Instance.Blacklist.UserBlockedAppsFromJsonConfigLastUpdated = DateTime.Now.ToLocalTime();

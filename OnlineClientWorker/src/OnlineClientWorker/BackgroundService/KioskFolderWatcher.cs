@@ -74,11 +74,11 @@ namespace OnlineClientWorker
         {
             try
             {
-                var kioskFile = Path.Combine(_folderPath, "kiosk_settings.enc"); //kiosk_settings.enc
+                var kioskFile = Path.Combine(_folderPath, Constants.Kiosk_Settings_Encrypted_File_Name); //kiosk_settings.enc
                 if (File.Exists(kioskFile))
                 {
                     WorkerLogger.LogInfo($"On login, reading the setting.");
-                    WatchKioskSettingsFile("kiosk_settings.enc"); //First load
+                    WatchKioskSettingsFile(Constants.Kiosk_Settings_Encrypted_File_Name); //First load
                 }
             }
             catch (Exception ex)
@@ -91,19 +91,19 @@ namespace OnlineClientWorker
         {
             try
             {
-                WorkerLogger.LogInfo($"Initialize File Watcher for {"kiosk_settings.enc"}");
+                WorkerLogger.LogInfo($"Initialize File Watcher for {Constants.Kiosk_Settings_Encrypted_File_Name}");
                 _kioskSettingsWatcher = new FileSystemWatcher();
                 _kioskSettingsWatcher.Path = _folderPath;
-                _kioskSettingsWatcher.Filter = "kiosk_settings.enc";//kiosk_settings.enc
+                _kioskSettingsWatcher.Filter = Constants.Kiosk_Settings_Encrypted_File_Name;//kiosk_settings.enc
                 _kioskSettingsWatcher.Created += FileSystemWatcher_Created;
                 _kioskSettingsWatcher.Changed += FileSystemWatcher_Changed;
                 _kioskSettingsWatcher.EnableRaisingEvents = true;
 
-                var kioskSettingsFilePath = Path.Combine(_folderPath, "kiosk_settings.enc");
+                var kioskSettingsFilePath = Path.Combine(_folderPath, Constants.Kiosk_Settings_Encrypted_File_Name);
                 if (File.Exists(kioskSettingsFilePath))
                 {
                     WorkerLogger.LogInfo("First time fetch Shell settings");
-                    WatchKioskSettingsFile("kiosk_settings.enc"); //First load
+                    WatchKioskSettingsFile(Constants.Kiosk_Settings_Encrypted_File_Name); //First load
                 }
             }
             catch (Exception ex)
@@ -120,7 +120,7 @@ namespace OnlineClientWorker
                 return;
             }
 
-            WorkerLogger.LogInfo($"FileSystemWatcher: {"kiosk_settings.enc"} is created");
+            WorkerLogger.LogInfo($"FileSystemWatcher: {Constants.Kiosk_Settings_Encrypted_File_Name} is created");
             await WatchKioskSettingsFile(e.Name);
         }
 
@@ -134,7 +134,7 @@ namespace OnlineClientWorker
             DateTime currentRead = File.GetLastWriteTime(e.FullPath);
             if (currentRead != lastChangedRead)
             {//We are checking it becuaze some tie we am getting the event twice due to having write, close event.
-                WorkerLogger.LogInfo($"FileSystemWatcher: {"kiosk_settings.enc"} is changed");
+                WorkerLogger.LogInfo($"FileSystemWatcher: {Constants.Kiosk_Settings_Encrypted_File_Name} is changed");
                 lastChangedRead = currentRead;
                 await WatchKioskSettingsFile(e.Name);
             }

@@ -130,7 +130,7 @@ namespace OnlineClientWorker
         {
             get
             {
-                if (_ExePath.Contains("%ProgramFiles(x86)%") == true)
+                if (_ExePath.Contains(Constants.Win32EXEProgramFilesPathVariable) == true)
                 {
                     return Environment.ExpandEnvironmentVariables(_ExePath);
                 }

@@ -22,8 +22,8 @@ namespace OnlineClientWorker
             string configFolder = string.Empty;
             try
             {
-                string getKioskConfig = OnlineClientHelper.GetKioskFolderPath();
-                configFolder = Path.Combine(getKioskConfig, "watchdog", "config");
+                string kioskFolderPath = OnlineClientHelper.GetKioskFolderPath();
+                configFolder = Path.Combine(kioskFolderPath, Constants.WatchdogRootFolder, Constants.WatchdogConfigFolder);
                 if (!Directory.Exists(configFolder))
                 {
                     Directory.CreateDirectory(configFolder);
@@ -42,7 +42,7 @@ namespace OnlineClientWorker
             string exePublisher = string.Empty;
             try
             {
-                if (!string.IsNullOrWhiteSpace(exePath) && exePath.Contains(".exe") && File.Exists(exePath))
+                if (!string.IsNullOrWhiteSpace(exePath) && exePath.Contains(Constants.ExeFileExtension) && File.Exists(exePath))
                 {
                     FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(exePath);
                     exePublisher = myFileVersionInfo.CompanyName;
@@ -207,7 +207,7 @@ namespace OnlineClientWorker
                     if (CheckIfShellHasIntentionalExit())
                     {
                         Win32App win32App = new Win32App();
-                        win32App.AppName = "explorer.exe";
+                        win32App.AppName = Constants.ExplorerExeName;
                         win32App.IsSystemApp = true;
                         allowedApps.Add(win32App);
                     }
@@ -259,20 +259,20 @@ namespace OnlineClientWorker
                     }
 
                     //UserBlockedAppsFromDashboard
-                    List<Win32App> blockedUserAllowedAppsFromDashboard = blackList.UserBlockedAppsFromDashboard;
-                    if (blockedUserAllowedAppsFromDashboard != null && blockedUserAllowedAppsFromDashboard.Count > 0)
+                    List<Win32App> blockedUserBlockedAppsFromDashboard = blackList.UserBlockedAppsFromDashboard;
+                    if (blockedUserBlockedAppsFromDashboard != null && blockedUserBlockedAppsFromDashboard.Count > 0)
                     {
-                        foreach (Win32App win32App in blockedUserAllowedAppsFromDashboard)
+                        foreach (Win32App win32App in blockedUserBlockedAppsFromDashboard)
                         {
                             blockedApps.Add(win32App);
                         }
                     }
 
                     //UserBlockedAppsFromJsonConfig
-                    List<Win32App> blockedUserAllowedAppsFromJsonConfig = blackList.UserBlockedAppsFromJsonConfig;
-                    if (blockedUserAllowedAppsFromJsonConfig != null && blockedUserAllowedAppsFromJsonConfig.Count > 0)
+                    List<Win32App> blockedUserBlockedAppsFromJsonConfig = blackList.UserBlockedAppsFromJsonConfig;
+                    if (blockedUserBlockedAppsFromJsonConfig != null && blockedUserBlockedAppsFromJsonConfig.Count > 0)
                     {
-                        foreach (Win32App win32App in blockedUserAllowedAppsFromJsonConfig)
+                        foreach (Win32App win32App in blockedUserBlockedAppsFromJsonConfig)
                         {
                             blockedApps.Add(win32App);
                         }
@@ -388,8 +388,8 @@ namespace OnlineClientWorker
             bool isRunning = false;
             try
             {
-                Process[] p = Process.GetProcessesByName(exeNameWithoutExtension);
-                if (p.Length > 0)
+                Process[] processes = Process.GetProcessesByName(exeNameWithoutExtension);
+                if (processes.Length > 0)
                 {
                     isRunning = true;
                 }
@@ -410,11 +410,11 @@ namespace OnlineClientWorker
                     WorkerLogger.LogInfo("KillProcess Error - process name is either NULL or Empty");
                     return false;
                 }
-                Process[] process = Process.GetProcessesByName(processName);
-                if (process != null && process.Length > 0)
+                Process[] processes = Process.GetProcessesByName(processName);
+                if (processes != null && processes.Length > 0)
                 {
                     string processNameToCheck = string.Empty;
-                    foreach (Process p in process)
+                    foreach (Process p in processes)
                     {
                         processNameToCheck = p?.ProcessName;
 
@@ -498,13 +498,13 @@ namespace OnlineClientWorker
 
         public static void CheckSplitFileName(ref string fileName, ref string arguments)
         {
-            if (!string.IsNullOrEmpty(fileName) && fileName.Contains(".exe"))
+            if (!string.IsNullOrEmpty(fileName) && fileName.Contains(Constants.ExeFileExtension))
             {
                 int lengthToAdd = 1;
                 int index = fileName.IndexOf(".exe\"");
                 if (index == -1)
                 {
-                    index = fileName.IndexOf(".exe");
+                    index = fileName.IndexOf(Constants.ExeFileExtension);
                     lengthToAdd = 4;
                 }
                 else
@@ -537,7 +537,7 @@ namespace OnlineClientWorker
 
                 if (!string.IsNullOrWhiteSpace(defaultUrl))
                 {
-                    if (appLocator.Contains("chrome.exe"))
+                    if (appLocator.Contains(Constants.ChromeExeName))
                     {
                         if (fullScreenMode)
                         {
@@ -559,7 +559,7 @@ namespace OnlineClientWorker
                             appArgument = "\"" + defaultUrl + "\"";
                         }
                     }
-                    else if (appLocator.Contains("msedge.exe"))
+                    else if (appLocator.Contains(Constants.EdgeExeName))
                     {
                         if (fullScreenMode)
                         {
@@ -582,7 +582,7 @@ namespace OnlineClientWorker
                             appArgument = "\"" + defaultUrl + "\"";
                         }
                     }
-                    else if (appLocator.Contains("firefox.exe"))
+                    else if (appLocator.Contains(Constants.FirefoxExeName))
                     {
                         if (fullScreenMode)
                         {
@@ -637,7 +637,7 @@ namespace OnlineClientWorker
                     {
                         if (mo["ExecutablePath"] != null)
                         {
-                            if (System.IO.Path.GetFileName(mo["ExecutablePath"].ToString()).ToLower() == "explorer.exe"
+                            if (System.IO.Path.GetFileName(mo["ExecutablePath"].ToString()).ToLower() == Constants.ExplorerExeName
                                 || System.IO.Path.GetFileName(mo["ExecutablePath"].ToString()).ToLower() == "onlineclientshell.exe")
                             {
                                 String[] argList = new String[2]; // string[] providing the user name and domain
@@ -674,8 +674,8 @@ namespace OnlineClientWorker
             try
             {
                 string configDir = GetConfigFolderPath();
-                string resultFile = Path.Combine(configDir, "env_user.ptf");
-                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension("-u");
+                string resultFile = Path.Combine(configDir, Constants.User_File_Name);
+                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension(Constants.User_File_Name_Arg);
                 if (process != null)
                 {
                     DateTime startTime = DateTime.Now;
@@ -741,8 +741,8 @@ namespace OnlineClientWorker
             try
             {
                 string configFolder = GetConfigFolderPath();
-                string resultFile = Path.Combine(configFolder, "env_variable.ptf");
-                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension("-e");
+                string resultFile = Path.Combine(configFolder, Constants.Env_Variable_File_Name);
+                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension(Constants.Env_Variable_File_Name_Arg);
                 if (process != null)
                 {
                     DateTime startTime = DateTime.Now;
@@ -772,17 +772,17 @@ namespace OnlineClientWorker
                         string[] lines = File.ReadAllLines(resultFile);
                         foreach (string line in lines)
                         {
-                            if (line.Contains("%APPDATA%"))
+                            if (line.Contains(Constants.AppDataVariable))
                             {
-                                appDataFolder = line.Remove(0, "%APPDATA%".Length + 1);
+                                appDataFolder = line.Remove(0, Constants.AppDataVariable.Length + 1);
                             }
-                            else if (line.Contains("%LOCALAPPDATA%"))
+                            else if (line.Contains(Constants.LocalAppDataVariable))
                             {
-                                localAppDataFolder = line.Remove(0, "%LOCALAPPDATA%".Length + 1);
+                                localAppDataFolder = line.Remove(0, Constants.LocalAppDataVariable.Length + 1);
                             }
-                            else if (line.Contains("%TEMP%"))
+                            else if (line.Contains(Constants.TempVariable))
                             {
-                                tempFolder = line.Remove(0, "%TEMP%".Length + 1);
+                                tempFolder = line.Remove(0, Constants.TempVariable.Length + 1);
                             }
                         }
                         DeleteFile(resultFile);
@@ -810,7 +810,7 @@ namespace OnlineClientWorker
             try
             {
                 WorkerLogger.LogInfo("Sign Out Logon user");
-                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension("-s");
+                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension(Constants.Sign_Out_User_Arg);
                 if (process != null)
                 {
                     while (IsProcessRunning(process))
@@ -939,7 +939,7 @@ namespace OnlineClientWorker
                     workerSettings.LoggedOffUsersList = WorkerSettings.Instance.LoggedOffUsersList;
                     workerSettings.LoggedOnUser = WorkerSettings.Instance.LoggedOnUser;
                     workerSettings.LoggedOnUserWithDomain = WorkerSettings.Instance.LoggedOnUserWithDomain;
-                    LocalSettingsHelper.AddUpdateSetting("worker_settings", workerSettings, false);
+                    LocalSettingsHelper.AddUpdateSetting(Constants.Worker_Settings_Json_File_Name, workerSettings, false);
                 }
             }
             catch (Exception e)
@@ -954,8 +954,8 @@ namespace OnlineClientWorker
             try
             {
                 WorkerLogger.LogInfo("Load Settings");
-                var getHistory = LocalSettingsHelper.GetSetting<WorkerSettingsSaver>("worker_settings", false);
-                workerSettings = getHistory.Item2;
+                var savedSettings = LocalSettingsHelper.GetSetting<WorkerSettingsSaver>(Constants.Worker_Settings_Json_File_Name, false);
+                workerSettings = savedSettings.Item2;
             }
             catch (Exception e)
             {
@@ -972,8 +972,8 @@ namespace OnlineClientWorker
             try
             {
                 string configDir = GetConfigFolderPath();
-                string resultFile = Path.Combine(configDir, "user_reg.ptf");
-                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension("-r");
+                string resultFile = Path.Combine(configDir, Constants.User_Reg_File_Name);
+                Process process = OnlineClientHelper.StartOnlineClientWorkerExtension(Constants.User_Reg_File_Name_Arg);
                 if (process != null)
                 {
                     while (IsProcessRunning(process))
@@ -1017,7 +1017,7 @@ namespace OnlineClientWorker
             try
             {
                 string configDir = GetConfigFolderPath();
-                string resultFile = Path.Combine(configDir, "kiosk_exit.ptf");
+                string resultFile = Path.Combine(configDir, Constants.ShellExitFileName);
                 if (File.Exists(resultFile))
                 {
                     string fileContent = File.ReadAllText(resultFile);
@@ -1097,36 +1097,36 @@ namespace OnlineClientWorker
             WorkerLogger.LogInfo("Inside ReplaceEnvironmentVariable: " + val);
             if (!string.IsNullOrWhiteSpace(val))
             {
-                if (DirectoryHelper.ContainsIgnoreCase(val, "%PROGRAMFILES%") ||
-                    DirectoryHelper.ContainsIgnoreCase(val, "%PROGRAMFILES(X86)%") ||
-                    DirectoryHelper.ContainsIgnoreCase(val, "%COMMONPROGRAMFILES(x86)%") ||
-                    DirectoryHelper.ContainsIgnoreCase(val, "%COMMONPROGRAMFILES%") ||
-                    DirectoryHelper.ContainsIgnoreCase(val, "%ALLUSERSPROFILE%") ||
-                    DirectoryHelper.ContainsIgnoreCase(val, "%PROGRAMDATA%") ||
-                    DirectoryHelper.ContainsIgnoreCase(val, "%WINDIR%") ||
-                    DirectoryHelper.ContainsIgnoreCase(val, "%PUBLIC%"))
+                if (DirectoryHelper.ContainsIgnoreCase(val, Constants.ProgramFilesVariable) ||
+                    DirectoryHelper.ContainsIgnoreCase(val, Constants.ProgramFilesX86Variable) ||
+                    DirectoryHelper.ContainsIgnoreCase(val, Constants.CommonFilesx86Variable) ||
+                    DirectoryHelper.ContainsIgnoreCase(val, Constants.CommonFilesVariable) ||
+                    DirectoryHelper.ContainsIgnoreCase(val, Constants.ProgramDataVariable1) ||
+                    DirectoryHelper.ContainsIgnoreCase(val, Constants.ProgramDataVariable2) ||
+                    DirectoryHelper.ContainsIgnoreCase(val, Constants.WindirVariable) ||
+                    DirectoryHelper.ContainsIgnoreCase(val, Constants.PublicVariable))
                 {
                     str = Environment.ExpandEnvironmentVariables(val);
                 }
-                else if (DirectoryHelper.ContainsIgnoreCase(val, "%APPDATA%"))
+                else if (DirectoryHelper.ContainsIgnoreCase(val, Constants.AppDataVariable))
                 {
                     var envs = Helper.GetUserRelatedEnvironmentVariables();
-                    str = val.Replace("%APPDATA%", envs.appDataFolder, StringComparison.CurrentCultureIgnoreCase);
+                    str = val.Replace(Constants.AppDataVariable, envs.appDataFolder, StringComparison.CurrentCultureIgnoreCase);
                 }
-                else if (DirectoryHelper.ContainsIgnoreCase(val, "%LOCALAPPDATA%"))
+                else if (DirectoryHelper.ContainsIgnoreCase(val, Constants.LocalAppDataVariable))
                 {
                     var envs = Helper.GetUserRelatedEnvironmentVariables();
-                    str = val.Replace("%LOCALAPPDATA%", envs.localAppDataFolder, StringComparison.CurrentCultureIgnoreCase);
+                    str = val.Replace(Constants.LocalAppDataVariable, envs.localAppDataFolder, StringComparison.CurrentCultureIgnoreCase);
                 }
-                else if (DirectoryHelper.ContainsIgnoreCase(val, "%TEMP%"))
+                else if (DirectoryHelper.ContainsIgnoreCase(val, Constants.TempVariable))
                 {
                     var envs = Helper.GetUserRelatedEnvironmentVariables();
-                    str = val.Replace("%TEMP%", envs.tempFolder, StringComparison.CurrentCultureIgnoreCase);
+                    str = val.Replace(Constants.TempVariable, envs.tempFolder, StringComparison.CurrentCultureIgnoreCase);
                 }
-                else if (DirectoryHelper.ContainsIgnoreCase(val, "%OSDRIVE%"))
+                else if (DirectoryHelper.ContainsIgnoreCase(val, Constants.OSDriveVariable))
                 {
                     var envs = Environment.GetEnvironmentVariable("SystemDrive");
-                    str = val.Replace("%OSDRIVE%", envs, StringComparison.CurrentCultureIgnoreCase);
+                    str = val.Replace(Constants.OSDriveVariable, envs, StringComparison.CurrentCultureIgnoreCase);
                 }
                 else
                 {

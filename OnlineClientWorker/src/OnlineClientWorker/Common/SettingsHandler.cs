@@ -18,7 +18,7 @@ namespace OnlineClientWorker
                 var kioskFolderPath = OnlineClientHelper.GetKioskFolderPath();
                 if (!string.IsNullOrWhiteSpace(kioskFolderPath))
                 {
-                    var encryptedFilePath = Path.Combine(kioskFolderPath, "kiosk_settings.enc");
+                    var encryptedFilePath = Path.Combine(kioskFolderPath, Constants.Kiosk_Settings_Encrypted_File_Name);
                     return encryptedFilePath;
                 }
             }
@@ -38,7 +38,7 @@ namespace OnlineClientWorker
             try
             {
                 string shellSettingsPath = Helper.GetConfigFolderPath();
-                string ptfFilePath = Path.Combine(shellSettingsPath, "kiosk_settings.ptf");
+                string ptfFilePath = Path.Combine(shellSettingsPath, Constants.Kiosk_Settings_Plain_Text_File_Name);
 
                 var process = OnlineClientHelper.StartOnlineClientWorkerExtension("");
                 if (process != null)

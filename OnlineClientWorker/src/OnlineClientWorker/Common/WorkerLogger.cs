@@ -36,10 +36,10 @@ namespace OnlineClientWorker
                 var kioskFolderPath = OnlineClientHelper.GetKioskFolderPath();
                 if (!string.IsNullOrWhiteSpace(kioskFolderPath))
                 {
-                    var watchdogLogFolder = Path.Combine(kioskFolderPath, "watchdog", "logs");
-                    var workerLogFile = Path.Combine(watchdogLogFolder, "worker.txt");
+                    var watchdogLogFolder = Path.Combine(kioskFolderPath, Constants.WatchdogRootFolder, Constants.WatchdogLogFolder);
+                    var workerLogFile = Path.Combine(watchdogLogFolder, Constants.WatchdogLogFile);
                     Log.Logger = new LoggerConfiguration()
-                       .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
+                       .MinimumLevel.Override(Constants.MicrosoftName, LogEventLevel.Warning)
                        .Enrich.With(new Serilog.Enrichers.ThreadIdEnricher())
                        .Enrich.FromLogContext()
                        .WriteTo.Console(
@@ -55,14 +55,14 @@ namespace OnlineClientWorker
                             restrictedToMinimumLevel: LogEventLevel.Information,
                             outputTemplate: "[{Timestamp:yyyy-MM-dd HH:mm:ss}] [{Level:u4}][ThreadID = {ThreadId}] {Message:lj}{NewLine}{Exception}",
                             null,
-                            fileSizeLimitBytes: 2048000,
+                            fileSizeLimitBytes: Constants.LogFileSizeLimitBytes,
                             null,
                             false,
                             false,
                             null,
                             Serilog.RollingInterval.Day,
                             true,
-                            10
+                            Constants.RetainedLogFileCountLimit
 
                         )
                        .CreateLogger();
@@ -87,13 +87,13 @@ namespace OnlineClientWorker
                 }
                 else
                 {
-                    appName = "OnlineClientWorker";
+                    appName = Constants.OnlineClientWorkerAppName;
                 }
             }
             catch (Exception ex)
             {
                 Log.Fatal(ex, "Exception occurred");
-                appName = "OnlineClientWorker";
+                appName = Constants.OnlineClientWorkerAppName;
             }
             return appName;
         }

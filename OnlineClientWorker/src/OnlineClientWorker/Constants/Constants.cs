@@ -14,7 +14,7 @@ namespace OnlineClientWorker
         public const string WatchdogLogFile = "worker.txt";
         public const string WatchdogConfigFolder = "config";
         public const string WatchdogConfigFile = "usersettings.json";
-        public const string Wroker_Settings_Json_File_Name = "worker_settings";
+        public const string Worker_Settings_Json_File_Name = "worker_settings";
         public const string MicrosoftName = "Microsoft";
         public const string ExeFileExtension = ".exe";
         public const string ShellUIExe = "OnlineClientShell.exe";
