@@ -165,7 +165,7 @@ namespace OneAuthClient.Helper
 
         public static Tuple<string, string> GetRequestAndServiceID(string data)
         {
-            Tuple<string, string> temp = new Tuple<string, string>("", "");
+            Tuple<string, string> requestAndServiceID = new Tuple<string, string>("", "");
             try
             {
                 LogsManager.Log("Fetching request and service id from : " + data, LogType.INFO);
@@ -178,7 +178,7 @@ namespace OneAuthClient.Helper
 
                 if (match.Success)
                 {
-                    temp = new Tuple<string, string>(match.Groups[1].Value, match.Groups[2].Value);
+                    requestAndServiceID = new Tuple<string, string>(match.Groups[1].Value, match.Groups[2].Value);
                 }
             }
             catch (Exception err)
@@ -186,7 +186,7 @@ namespace OneAuthClient.Helper
                 LogsManager.Log(err, LogType.INFO);
             }
 
-            return temp;
+            return requestAndServiceID;
         }
 
         public static bool SendTOTPDataToService(string RequestID, string ServiceID)
@@ -243,19 +243,19 @@ namespace OneAuthClient.Helper
         {
             try
             {
-                var u_data = OneAuthAccountInfoHelper.GetAccountData(USID);
+                var accountData = OneAuthAccountInfoHelper.GetAccountData(USID);
 
-                if (u_data != null && u_data.OneAuthAllowed)
+                if (accountData != null && accountData.OneAuthAllowed)
                 {
-                    var s_list = OneAuthServiceInfoHelper.GetServiceList(UserSID);
+                    var serviceList = OneAuthServiceInfoHelper.GetServiceList(UserSID);
 
-                    if (s_list.Count > 0)
+                    if (serviceList.Count > 0)
                     {
-                        LogsManager.Log($"Service count for {USID} is {s_list.Count}", LogType.INFO);
+                        LogsManager.Log($"Service count for {USID} is {serviceList.Count}", LogType.INFO);
 
-                        foreach (var v in s_list)
+                        foreach (var service in serviceList)
                         {
-                            if (!string.IsNullOrWhiteSpace(v.Secret))
+                            if (!string.IsNullOrWhiteSpace(service.Secret))
                             {
                                 return true;
                             }

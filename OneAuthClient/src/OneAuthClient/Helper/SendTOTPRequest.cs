@@ -5,7 +5,6 @@ using CymeNex.Common.Model.General;
 using CymeNex.Common.NamedPipes;
 using System;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -108,8 +107,6 @@ namespace OneAuthClient.Helper
         {
             PipeMessage pipeMessage = new PipeMessage { MessageType = messageType, Message = message};
             string serialized_data = SymmetricKeyEncryptionHelper.EncryptString(pipeMessage.SerializeObject());
-
-            byte[] bytes = Encoding.Unicode.GetBytes(serialized_data);
 
             LogsManager.Log("Sending Message from Notification Pipe");
             try

@@ -8,6 +8,7 @@ using CymeNex.Common.Logs;
 using OneAuthClient.Helper;
 using OneAuthClient.Views;
 using CymeNex.Common.Model.OneAuth;
+using CymeNex.Common.Model.General;
 using OneAuthClient.Views.CustomControl;
 using CymeNex.Common.Constants;
 
@@ -46,19 +47,19 @@ namespace OneAuthClient.Page
             if (!OneAuthHelper.one_authData.OneAuthAllowed)
             {
                  
-                NoServiceInfo noServiceInfo1 = new NoServiceInfo();
-                noServiceInfo1.stateLabel.Content = FindResource("NotAllowed");
-                this.ServiceOTPPannel.Children.Add(noServiceInfo1);
+                NoServiceInfo notAllowedInfo = new NoServiceInfo();
+                notAllowedInfo.stateLabel.Content = FindResource("NotAllowed");
+                this.ServiceOTPPannel.Children.Add(notAllowedInfo);
                 this.ServiceOTPPannel.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                 return;
             }
 
-            var s_list = OneAuthHelper.GetOneAUthServicesForCurrentUser();
+            var serviceList = OneAuthHelper.GetOneAUthServicesForCurrentUser();
             bool isTOTPPresent = false;
 
-            foreach (var v in s_list)
+            foreach (var service in serviceList)
             {
-                if (!string.IsNullOrWhiteSpace(v.Secret))
+                if (!string.IsNullOrWhiteSpace(service.Secret))
                 {
                     isTOTPPresent = true;
                 }
@@ -73,9 +74,9 @@ namespace OneAuthClient.Page
                 return;
             }
 
-            foreach (var v in s_list)
+            foreach (var service in serviceList)
             {
-                ServiceOTP serviceOTP = new ServiceOTP(v);
+                ServiceOTP serviceOTP = new ServiceOTP(service);
                 OTPServers.Add(serviceOTP);
                 this.ServiceOTPPannel.Children.Add(serviceOTP);
                 this.ServiceOTPPannel.VerticalAlignment = System.Windows.VerticalAlignment.Top;
@@ -87,13 +88,13 @@ namespace OneAuthClient.Page
             try
             {
                 LogsManager.Log("Updating the service list for UI.");
-                var s_list = OneAuthHelper.GetOneAUthServicesForCurrentUser();
+                var serviceList = OneAuthHelper.GetOneAUthServicesForCurrentUser();
 
                 bool isTOTPPresent = false;
 
-                foreach (var v in s_list)
+                foreach (var service in serviceList)
                 {
-                    if (!string.IsNullOrWhiteSpace(v.Secret))
+                    if (!string.IsNullOrWhiteSpace(service.Secret))
                     {
                         isTOTPPresent = true;
                     }
@@ -117,9 +118,9 @@ namespace OneAuthClient.Page
                     if (!OneAuthHelper.one_authData.OneAuthAllowed)
                     {
 
-                        NoServiceInfo noServiceInfo1 = new NoServiceInfo();
-                        noServiceInfo1.stateLabel.Content = FindResource("NotAllowed");
-                        this.ServiceOTPPannel.Children.Add(noServiceInfo1);
+                        NoServiceInfo notAllowedInfo = new NoServiceInfo();
+                        notAllowedInfo.stateLabel.Content = FindResource("NotAllowed");
+                        this.ServiceOTPPannel.Children.Add(notAllowedInfo);
                         this.ServiceOTPPannel.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                         return;
                     }
@@ -135,9 +136,9 @@ namespace OneAuthClient.Page
 
 
 
-                    foreach (var v in s_list)
+                    foreach (var service in serviceList)
                     {
-                        ServiceOTP serviceOTP = new ServiceOTP(v);
+                        ServiceOTP serviceOTP = new ServiceOTP(service);
                         OTPServers.Add(serviceOTP);
                         this.ServiceOTPPannel.Children.Add(serviceOTP);
                         this.ServiceOTPPannel.VerticalAlignment = System.Windows.VerticalAlignment.Top;
@@ -160,7 +161,7 @@ namespace OneAuthClient.Page
                 int type = SendTOTPRequest.Instance.lastUpdateType;
                 LogsManager.Log($"last upadte recived is : {type}");
 
-                if (type == 23)//Update Service List
+                if (type == (int)PipeMessageType.Response_ServiceList)//Update Service List
                 {
                     Task.Run(() =>
                     {
