@@ -5,7 +5,6 @@ using NorvaVan.Bamboo.Logs;
 using NorvaVan.Dialog.Constants;
 using NorvaVan.Dialog.Helpers;
 using NorvaVan.Dialog.UI.Helpers;
-using System;
 using System.Linq;
 
 
@@ -123,7 +122,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
                     ErrorText = PinError;
                     IsErrorVisible = true;
                     DestroyTimer();
-                    starttimer();
+                    StartTimer();
                     return;
                 }
 
@@ -132,7 +131,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
                     ErrorText = PasskeyError;
                     IsErrorVisible = true;
                     DestroyTimer();
-                    starttimer();
+                    StartTimer();
                     return;
                 }
 
@@ -159,7 +158,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
             return input.All(char.IsDigit);
         }
 
-        private void starttimer()
+        private void StartTimer()
         {
             try
             {

@@ -84,7 +84,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
                     UpgradePopupTitle = Convert.ToString(input.UpgradePopupTitle);
                     AgenVersionText = Convert.ToString(input.AgenVersionText);
 
-                    starttimer();
+                    StartTimer();
                     ret = true;
                 }
             }
@@ -155,7 +155,7 @@ namespace NorvaVan.Dialog.UI.Viewmodels
         //autoclose timer
         #region DialogTimer
 
-        private void starttimer()
+        private void StartTimer()
         {
             try
             {
