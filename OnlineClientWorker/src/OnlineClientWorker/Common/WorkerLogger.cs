@@ -79,7 +79,7 @@ namespace OnlineClientWorker
             string appName = string.Empty;
             try
             {
-                global::System.Diagnostics.Process currentProcess = global::System.Diagnostics.Process.GetCurrentProcess();
+                Process currentProcess = Process.GetCurrentProcess();
                 var path = currentProcess?.MainModule?.FileName;
                 if (!string.IsNullOrWhiteSpace(path))
                 {
